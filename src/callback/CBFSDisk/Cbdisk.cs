@@ -89,6 +89,7 @@ private void Cbdisk_init(System.ComponentModel.IContainer container, string rtk)
   obj.SetStringSettingEight("");
   obj.SetIntSettingTen(0);
   obj.SetLongSettingEleven(0);
+  lob = LicenseManager.Validate(typeof(Cbdisk), this);
   }catch(CbDiskException ex) { }
 }
 

@@ -239,7 +239,7 @@ namespace callback.CBFSDisk {
 		}
 		
          System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-			return new WrappingEnumerator(m_List.GetEnumerator(), new ObjectWrapper(Wrap));
+			return new MountingPointEnumerator(m_List.GetEnumerator(), new ObjectWrapper(Wrap));
 		}		
         	    public object Clone() {
       ObjectList list = new ObjectList();
