@@ -224,7 +224,7 @@ static int installed_module(const char *guid, int module) {
 }
 
 static int method(disk *d, int methid, intptr_t *param, int64_t *lpResult) {
-	item *it;
+	item *it, **at;
 	switch (methid) {
 	case 2: /* AddMountingPoint */
 		if (!d->storage) return fail(d, ERR_NOT_READY, "No storage has been created");
@@ -281,16 +281,17 @@ static int method(disk *d, int methid, intptr_t *param, int64_t *lpResult) {
 		param[4] = 0;
 		return 0;
 	case 17: /* Uninstall */
-		if (!*locate(&products, str(param[1])))
-			return fail(d, ERR_SERVICE_DOES_NOT_EXIST, "The driver of product '%s' is not installed", str(param[1]));
-		drop(locate(&products, str(param[1])));
+		at = locate(&products, str(param[1]));
+		if (!*at) return fail(d, ERR_SERVICE_DOES_NOT_EXIST, "The driver of product '%s' is not installed", str(param[1]));
+		drop(at);
 		param[4] = 0;
 		return 0;
 	case 18: /* UnmountMedia */
 		return unmount_media(d);
 	case 19: /* UnregisterIcon */
-		param[2] = *locate(&icons, str(param[1])) != NULL;
-		if (param[2]) drop(locate(&icons, str(param[1])));
+		at = locate(&icons, str(param[1]));
+		param[2] = *at != NULL;
+		if (*at) drop(at);
 		return 0;
 	}
 	return fail(d, ERR_INVALID_FUNCTION, "Unknown method %d", methid);
