@@ -184,62 +184,69 @@ internal sealed class CbDisk : IDisposable {
 		CbDisk obj = (CbDisk) ((GCHandle) pObj).Target;
 		if ((obj == null) || (obj._events == null)) return 0;
 		Thread.BeginThreadAffinity();
-		switch (eventId) {
-			case 500: // StgRead
-				Stream stmRead = obj.GetStreamFromHandle(param[0]);
-				byte[] bufRead = new byte[cbparam[1]];
-				cbparam[1] = stmRead.Read(bufRead, 0, bufRead.Length);
-				Marshal.Copy(bufRead, 0, param[1], bufRead.Length);
-				break;
-			case 501: // StgWrite
-				Stream stmWrite = obj.GetStreamFromHandle(param[0]);
-				byte[] bufWrite = new byte[cbparam[1]];
-				Marshal.Copy(param[1], bufWrite, 0, cbparam[1]);
-				stmWrite.Write(bufWrite, 0, bufWrite.Length);
-				cbparam[1] = bufWrite.Length;
-				break;
-			case 502: // StgSeek
-				Stream stmSeek = obj.GetStreamFromHandle(param[0]);
-				long dlibMove = Marshal.ReadInt64(param[1]);
-				SeekOrigin dwOrigin = (SeekOrigin) Marshal.ReadInt32(param[2]);
-				Marshal.WriteIntPtr(param[1], (IntPtr) stmSeek.Seek(dlibMove, dwOrigin));
-				break;
-			case 503: // StgFlush
-				Stream stmFlush = obj.GetStreamFromHandle(param[0]);
-				stmFlush.Flush();
-				break;
-			case 504: // StgClose
-				Stream stmClose = obj.GetStreamFromHandle(param[0]);
-				if (stmClose != null) stmClose.Close();
-				break;
-			case 506: // StgLength
-				Stream stmLength = obj.GetStreamFromHandle(param[0]);
-				Marshal.WriteIntPtr(param[1], (IntPtr) stmLength.Length);
-				break;
-			case 510: // StgPosition
-				Stream stmPosition = obj.GetStreamFromHandle(param[0]);
-				Marshal.WriteIntPtr(param[1], (IntPtr) stmPosition.Position);
-				break;
-			case 1: // DiskRead
-				obj._events.FireDiskRead(cparam, param, cbparam);
-				break;
-			case 2: // DiskWrite
-				obj._events.FireDiskWrite(cparam, param, cbparam);
-				break;
-			case 3: // Ejected
-				obj._events.FireEjected(cparam, param, cbparam);
-				break;
-			case 4: // Error
-				obj._events.FireError(cparam, param, cbparam);
-				break;
-			case 5: // Flush
-				obj._events.FireFlush(cparam, param, cbparam);
-				break;
-			case 6: // GetDiskSize
-				obj._events.FireGetDiskSize(cparam, param, cbparam);
-				break;
+		try {
+			switch (eventId) {
+				case 500: // StgRead
+					Stream stmRead = obj.GetStreamFromHandle(param[0]);
+					byte[] bufRead = new byte[cbparam[1]];
+					cbparam[1] = stmRead.Read(bufRead, 0, bufRead.Length);
+					Marshal.Copy(bufRead, 0, param[1], bufRead.Length);
+					break;
+				case 501: // StgWrite
+					Stream stmWrite = obj.GetStreamFromHandle(param[0]);
+					byte[] bufWrite = new byte[cbparam[1]];
+					Marshal.Copy(param[1], bufWrite, 0, cbparam[1]);
+					stmWrite.Write(bufWrite, 0, bufWrite.Length);
+					cbparam[1] = bufWrite.Length;
+					break;
+				case 502: // StgSeek
+					Stream stmSeek = obj.GetStreamFromHandle(param[0]);
+					long dlibMove = Marshal.ReadInt64(param[1]);
+					SeekOrigin dwOrigin = (SeekOrigin) Marshal.ReadInt32(param[2]);
+					Marshal.WriteIntPtr(param[1], (IntPtr) stmSeek.Seek(dlibMove, dwOrigin));
+					break;
+				case 503: // StgFlush
+					Stream stmFlush = obj.GetStreamFromHandle(param[0]);
+					stmFlush.Flush();
+					break;
+				case 504: // StgClose
+					Stream stmClose = obj.GetStreamFromHandle(param[0]);
+					if (stmClose != null) stmClose.Close();
+					break;
+				case 506: // StgLength
+					Stream stmLength = obj.GetStreamFromHandle(param[0]);
+					Marshal.WriteIntPtr(param[1], (IntPtr) stmLength.Length);
+					break;
+				case 510: // StgPosition
+					Stream stmPosition = obj.GetStreamFromHandle(param[0]);
+					Marshal.WriteIntPtr(param[1], (IntPtr) stmPosition.Position);
+					break;
+				case 1: // DiskRead
+					obj._events.FireDiskRead(cparam, param, cbparam);
+					break;
+				case 2: // DiskWrite
+					obj._events.FireDiskWrite(cparam, param, cbparam);
+					break;
+				case 3: // Ejected
+					obj._events.FireEjected(cparam, param, cbparam);
+					break;
+				case 4: // Error
+					obj._events.FireError(cparam, param, cbparam);
+					break;
+				case 5: // Flush
+					obj._events.FireFlush(cparam, param, cbparam);
+					break;
+				case 6: // GetDiskSize
+					obj._events.FireGetDiskSize(cparam, param, cbparam);
+					break;
+			}
 		}
-		Thread.EndThreadAffinity();
+		catch (Exception ex) {
+			obj.SetEventError(new CbDiskException(ex, -1, ex.Message));
+		}
+		finally {
+			Thread.EndThreadAffinity();
+		}
 		return obj.GetEventErrorCode(obj.Hnd);
 	}
 

@@ -177,6 +177,9 @@ public class CbdiskTests {
       Assert.NotEqual(0, cbfsdisk_os_read("E:", 0, new byte[4], 4, out bytesRead));
       Assert.StartsWith("An unhandled error occurred in the DiskRead event handler", errors[1].Description);
       Assert.Contains("device gone", errors[1].Description);
+
+      failing.OnError += (sender, e) => { throw new InvalidOperationException("log full"); };
+      Assert.NotEqual(0, cbfsdisk_os_read("E:", 0, new byte[4], 4, out bytesRead));
     }
   }
 
