@@ -243,6 +243,12 @@ public class CbdiskTests {
       Assert.NotSame(Thread.CurrentThread, handlerThread);
       Assert.Equal(1L, bytesRead);
       Assert.Equal(42, back[0]);
+
+      List<string> errors = new List<string>();
+      disk.OnError += (sender, e) => errors.Add(e.Description);
+      disk.OnDiskWrite += (sender, e) => { throw new InvalidOperationException("device gone"); };
+      Assert.NotEqual(0, cbfsdisk_os_write("I:", 0, new byte[1], 1));
+      Assert.Contains("device gone", Assert.Single(errors));
     }
   }
 

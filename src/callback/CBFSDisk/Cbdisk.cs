@@ -500,9 +500,12 @@ private static bool useUTF8() {
   private void InvokeEvent(Delegate onEventDelegate, object onEventArgs) {
     lock (syncObj) {
       bool finished = false;
+      Exception error = null;
       invoker.Post((obj) => {
         try {
           onEventDelegate.DynamicInvoke(new object[] {this, onEventArgs});
+        } catch (System.Reflection.TargetInvocationException ex) {
+          error = ex.InnerException;
         } finally {
           finished = true;
         }
@@ -510,6 +513,7 @@ private static bool useUTF8() {
 
       while (!finished)
         SyncHelper.V(syncObj, 10);
+      if (error != null) throw error;
     }
   }
 
