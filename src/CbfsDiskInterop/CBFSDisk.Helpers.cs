@@ -1,11 +1,9 @@
 namespace CbfsDiskInterop {
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 
 internal class CbDiskException : Exception {
 	private int code;
@@ -39,12 +37,6 @@ internal class CbDiskEventArgsPool<T> where T : new() {
 	}
 }
 
-internal static class SyncHelper {
-	public static void V(object lockObject, int milliseconds) {
-		Monitor.Wait(lockObject, milliseconds);
-	}
-}
-
 internal static class MachineId {
 	public static string S() {
 		using (SHA256 sha = SHA256.Create()) {
@@ -71,8 +63,5 @@ internal sealed class LicenseKey : KeyedLicense {
 		int end = Array.IndexOf(data, (byte) 0);
 		key = Encoding.Default.GetString(data, 0, end < 0 ? data.Length : end);
 	}
-}
-
-internal sealed class ObjectList : ArrayList {
 }
 }

@@ -512,7 +512,7 @@ private static bool useUTF8() {
       }, null);
 
       while (!finished)
-        SyncHelper.V(syncObj, 10);
+        System.Threading.Monitor.Wait(syncObj, 10);
       if (error != null) throw error;
     }
   }

@@ -242,7 +242,7 @@ namespace callback.CBFSDisk {
 			return new MountingPointEnumerator(m_List.GetEnumerator(), new ObjectWrapper(Wrap));
 		}		
         	    public object Clone() {
-      ObjectList list = new ObjectList();
+      ArrayList list = new ArrayList();
       for (int i=0; i<Count; i++)
       {
 	      				list.Add(this[i].Clone());
