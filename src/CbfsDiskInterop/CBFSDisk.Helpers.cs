@@ -15,12 +15,8 @@ internal class CbDiskException : Exception {
 		this.code = code;
 	}
 
-	public int Q() {
-		return code;
-	}
-
-	public string w() {
-		return Message;
+	public int Code {
+		get { return code; }
 	}
 }
 
@@ -38,7 +34,7 @@ internal class CbDiskEventArgsPool<T> where T : new() {
 }
 
 internal static class MachineId {
-	public static string S() {
+	public static string GetNodeId() {
 		using (SHA256 sha = SHA256.Create()) {
 			byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName.ToUpperInvariant()));
 			return BitConverter.ToString(hash, 0, 8).Replace("-", "");

@@ -105,7 +105,7 @@ internal sealed class CbDisk : IDisposable {
 			CBFSDisk_CBDisk_SetEventErrorAndCode(Hnd, 0, null);
 		}
 		else {
-			CBFSDisk_CBDisk_SetEventErrorAndCode(Hnd, error.Q(), error.w());
+			CBFSDisk_CBDisk_SetEventErrorAndCode(Hnd, error.Code, error.Message);
 		}
 	}
 

@@ -93,20 +93,20 @@ internal class MountingPointHandle {
 		this.name = name;
 	}
 
-	public long c() {
+	public long GetAuthenticationId() {
 		return Disk == null ? authenticationId : Disk.GetLongSettingThree(Index);
 	}
 
-	public int O() {
+	public int GetFlags() {
 		return Disk == null ? flags : Disk.GetIntSettingFour(Index);
 	}
 
-	public string n() {
+	public string GetName() {
 		return Disk == null ? name : Disk.GetStringSettingFive(Index);
 	}
 
-	public object r() {
-		return new MountingPointHandle(c(), O(), n());
+	public object Clone() {
+		return new MountingPointHandle(GetAuthenticationId(), GetFlags(), GetName());
 	}
 }
 }

@@ -11,8 +11,8 @@ namespace callback.CBFSDisk {
 public class CBFSDiskException : Exception {
   private int code;
 
-  internal CBFSDiskException(CbDiskException ex) : base(ex.w(), ex.InnerException) {
-    code = ex.Q();
+  internal CBFSDiskException(CbDiskException ex) : base(ex.Message, ex.InnerException) {
+    code = ex.Code;
   }
 
   /// <summary>

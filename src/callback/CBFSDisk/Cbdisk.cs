@@ -481,8 +481,8 @@ private static bool useUTF8() {
   private void ReportEventError(CbDiskException ce) {
     if (onError != null) {
       CbdiskErrorEventArgs e = new CbdiskErrorEventArgs();
-      e._ErrorCode = ce.Q();
-      e._Description = ce.w();
+      e._ErrorCode = ce.Code;
+      e._Description = ce.Message;
       onError(this, e);
     }
   }
@@ -710,7 +710,7 @@ private static bool useUTF8() {
   ///    </code>
   /// </remarks>
   public string Config(string configurationString) {
-    if (configurationString == "NodeID") return MachineId.S();
+    if (configurationString == "NodeID") return MachineId.GetNodeId();
 	try {
 	return obj.GetNamedProperty(configurationString);
     } catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }

@@ -22,7 +22,7 @@ namespace callback.CBFSDisk {
         			public long AuthenticationId {
 				get {
 					try {
-						return obj.c();
+						return obj.GetAuthenticationId();
 					} catch (CbDiskException ex) {
 						throw new CBFSDiskException(ex);
 					}
@@ -32,7 +32,7 @@ namespace callback.CBFSDisk {
             			public int Flags {
 				get {
 					try {
-						return obj.O();
+						return obj.GetFlags();
 					} catch (CbDiskException ex) {
 						throw new CBFSDiskException(ex);
 					}
@@ -42,7 +42,7 @@ namespace callback.CBFSDisk {
             			public string Name {
 				get {
 					try {
-						return obj.n();
+						return obj.GetName();
 					} catch (CbDiskException ex) {
 						throw new CBFSDiskException(ex);
 					}
@@ -56,7 +56,7 @@ namespace callback.CBFSDisk {
 		}
 		
 		public object Clone() {
-			return new MountingPoint((MountingPointHandle)obj.r());
+			return new MountingPoint((MountingPointHandle)obj.Clone());
 		}
 		
 		[EditorBrowsable(EditorBrowsableState.Never)]
