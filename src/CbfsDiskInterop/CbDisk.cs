@@ -278,7 +278,7 @@ internal sealed class CbDisk : IDisposable {
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe bool GetFlagOne() {
+	internal unsafe bool GetActive() {
 		if (Hnd == IntPtr.Zero) return false;
 		bool ret = CBFSDisk_CBDisk_GetBool(Hnd, 1, 0, 0, null);
 
@@ -287,7 +287,7 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal unsafe int GetIntSettingTwo() {
+	internal unsafe int GetMountingPointCount() {
 		if (Hnd == IntPtr.Zero) return 0;
 		int ret = CBFSDisk_CBDisk_Get(Hnd, 2, 0, 0, null);
 
@@ -296,13 +296,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetIntSettingTwo(int value) {
+	internal void SetMountingPointCount(int value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 2, 0, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe long GetLongSettingThree(int index) {
+	internal unsafe long GetMountingPointAuthenticationId(int index) {
 		if (Hnd == IntPtr.Zero) return 0;
 		long ret = 0;
 		CBFSDisk_CBDisk_GetLong(Hnd, 3, index, 0, &ret);
@@ -312,13 +312,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetLongSettingThree(int index, long value) {
+	internal void SetMountingPointAuthenticationId(int index, long value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 3, index, ref value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe int GetIntSettingFour(int index) {
+	internal unsafe int GetMountingPointFlags(int index) {
 		if (Hnd == IntPtr.Zero) return 0;
 		int ret = CBFSDisk_CBDisk_Get(Hnd, 4, index, 0, null);
 
@@ -327,13 +327,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetIntSettingFour(int index, int value) {
+	internal void SetMountingPointFlags(int index, int value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 4, index, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe string GetStringSettingFive(int index) {
+	internal unsafe string GetMountingPointName(int index) {
 		if (Hnd == IntPtr.Zero) return "";
 		IntPtr pret = IsUnix() ? CBFSDisk_CBDisk_GetPtr(Hnd, 5, index, 0, null) : CBFSDisk_CBDisk_Get_W(Hnd, 10005, index, 0, null);
 		int errorCode = CBFSDisk_CBDisk_GetLastErrorCode(Hnd);
@@ -341,13 +341,13 @@ internal sealed class CbDisk : IDisposable {
 		return IsUnix() ? Marshal.PtrToStringAnsi(pret) : Marshal.PtrToStringUni(pret);
 	}
 
-	internal void SetStringSettingFive(int index, string value) {
+	internal void SetMountingPointName(int index, string value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = IsUnix() ? CBFSDisk_CBDisk_Set(Hnd, 5, index, value, 0) : CBFSDisk_CBDisk_Set_W(Hnd, 10005, index, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe bool GetFlagSix() {
+	internal unsafe bool GetReadOnly() {
 		if (Hnd == IntPtr.Zero) return false;
 		bool ret = CBFSDisk_CBDisk_GetBool(Hnd, 6, 0, 0, null);
 
@@ -356,13 +356,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetFlagSix(bool value) {
+	internal void SetReadOnly(bool value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 6, 0, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe int GetIntSettingSeven() {
+	internal unsafe int GetStorageCharacteristics() {
 		if (Hnd == IntPtr.Zero) return 0;
 		int ret = CBFSDisk_CBDisk_Get(Hnd, 7, 0, 0, null);
 
@@ -371,13 +371,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetIntSettingSeven(int value) {
+	internal void SetStorageCharacteristics(int value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 7, 0, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe string GetStringSettingEight() {
+	internal unsafe string GetStorageGUID() {
 		if (Hnd == IntPtr.Zero) return "";
 		IntPtr pret = IsUnix() ? CBFSDisk_CBDisk_GetPtr(Hnd, 8, 0, 0, null) : CBFSDisk_CBDisk_Get_W(Hnd, 10008, 0, 0, null);
 		int errorCode = CBFSDisk_CBDisk_GetLastErrorCode(Hnd);
@@ -385,13 +385,13 @@ internal sealed class CbDisk : IDisposable {
 		return IsUnix() ? Marshal.PtrToStringAnsi(pret) : Marshal.PtrToStringUni(pret);
 	}
 
-	internal void SetStringSettingEight(string value) {
+	internal void SetStorageGUID(string value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = IsUnix() ? CBFSDisk_CBDisk_Set(Hnd, 8, 0, value, 0) : CBFSDisk_CBDisk_Set_W(Hnd, 10008, 0, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe bool GetFlagNine() {
+	internal unsafe bool GetStoragePresent() {
 		if (Hnd == IntPtr.Zero) return false;
 		bool ret = CBFSDisk_CBDisk_GetBool(Hnd, 9, 0, 0, null);
 
@@ -400,7 +400,7 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal unsafe int GetIntSettingTen() {
+	internal unsafe int GetStorageType() {
 		if (Hnd == IntPtr.Zero) return 0;
 		int ret = CBFSDisk_CBDisk_Get(Hnd, 10, 0, 0, null);
 
@@ -409,13 +409,13 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetIntSettingTen(int value) {
+	internal void SetStorageType(int value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 10, 0, value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal unsafe long GetLongSettingEleven() {
+	internal unsafe long GetTag() {
 		if (Hnd == IntPtr.Zero) return 0;
 		long ret = 0;
 		CBFSDisk_CBDisk_GetLong(Hnd, 11, 0, 0, &ret);
@@ -425,7 +425,7 @@ internal sealed class CbDisk : IDisposable {
 		return ret;
 	}
 
-	internal void SetLongSettingEleven(long value) {
+	internal void SetTag(long value) {
 		if (Hnd == IntPtr.Zero) return;
 		int errorCode = CBFSDisk_CBDisk_Set(Hnd, 11, 0, ref value, 0);
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));

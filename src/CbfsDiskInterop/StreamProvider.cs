@@ -10,7 +10,7 @@ internal sealed class StreamProvider : IList {
 	}
 
 	public int Count {
-		get { return disk.GetIntSettingTwo(); }
+		get { return disk.GetMountingPointCount(); }
 	}
 
 	public object this[int index] {
@@ -94,15 +94,15 @@ internal class MountingPointHandle {
 	}
 
 	public long GetAuthenticationId() {
-		return Disk == null ? authenticationId : Disk.GetLongSettingThree(Index);
+		return Disk == null ? authenticationId : Disk.GetMountingPointAuthenticationId(Index);
 	}
 
 	public int GetFlags() {
-		return Disk == null ? flags : Disk.GetIntSettingFour(Index);
+		return Disk == null ? flags : Disk.GetMountingPointFlags(Index);
 	}
 
 	public string GetName() {
-		return Disk == null ? name : Disk.GetStringSettingFive(Index);
+		return Disk == null ? name : Disk.GetMountingPointName(Index);
 	}
 
 	public object Clone() {

@@ -85,10 +85,10 @@ private void Cbdisk_init(System.ComponentModel.IContainer container, string rtk)
 
   /* initializing default values */
   obj.SetModuleName("CBFSDisk");
-  obj.SetIntSettingSeven(16);
-  obj.SetStringSettingEight("");
-  obj.SetIntSettingTen(0);
-  obj.SetLongSettingEleven(0);
+  obj.SetStorageCharacteristics(16);
+  obj.SetStorageGUID("");
+  obj.SetStorageType(0);
+  obj.SetTag(0);
   lob = LicenseManager.Validate(typeof(Cbdisk), this);
   }catch(CbDiskException ex) { }
 }
@@ -530,7 +530,7 @@ private static bool useUTF8() {
   [Description("Whether the component is active and handling OS requests.")]
   public bool Active { get {
 	try {
-	return obj.GetFlagOne();
+	return obj.GetActive();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -559,10 +559,10 @@ private static bool useUTF8() {
   [DefaultValue(false)]
   public bool ReadOnly { get {
 	try {
-	return obj.GetFlagSix();
+	return obj.GetReadOnly();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} } set {
 	try {
-	 obj.SetFlagSix(value);
+	 obj.SetReadOnly(value);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -579,10 +579,10 @@ private static bool useUTF8() {
   [Description("The characteristic flags to create the virtual disk with.")]
   public int StorageCharacteristics { get {
 	try {
-	return obj.GetIntSettingSeven();
+	return obj.GetStorageCharacteristics();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} } set {
 	try {
-	 obj.SetIntSettingSeven(value);
+	 obj.SetStorageCharacteristics(value);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -598,10 +598,10 @@ private static bool useUTF8() {
   [Category("CBDisk")]
   public string StorageGUID { get {
 	try {
-	return obj.GetStringSettingEight();
+	return obj.GetStorageGUID();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} } set {
 	try {
-	 obj.SetStringSettingEight(value);
+	 obj.SetStorageGUID(value);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -615,7 +615,7 @@ private static bool useUTF8() {
   [Description("Whether a virtual disk has been created.")]
   public bool StoragePresent { get {
 	try {
-	return obj.GetFlagNine();
+	return obj.GetStoragePresent();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -628,10 +628,10 @@ private static bool useUTF8() {
   [DefaultValue(0)]
   public int StorageType { get {
 	try {
-	return obj.GetIntSettingTen();
+	return obj.GetStorageType();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} } set {
 	try {
-	 obj.SetIntSettingTen(value);
+	 obj.SetStorageType(value);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>
@@ -649,12 +649,12 @@ private static bool useUTF8() {
   public long Tag  {
     get {
       try {
-        return obj.GetLongSettingEleven();
+        return obj.GetTag();
       } catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex); }
     }
     set {
       try {
-        obj.SetLongSettingEleven(value);
+        obj.SetTag(value);
       } catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex); }
     }
   }
