@@ -435,16 +435,16 @@ internal sealed class CbDisk : IDisposable {
 		return _streamProvider;
 	}
 
-	public unsafe void CallWithStringAndLong(string fileName, int blockSize, long diskSize) {
+	public unsafe void AddMountingPoint(string mountingPoint, int flags, long authenticationId) {
 		IntPtr* param = stackalloc IntPtr[4]; int* cbparam = stackalloc int[4];
 		for (int i = 0; i <= 3; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(fileName + "\0") : Marshal.StringToHGlobalUni(fileName + "\0"));
-		param[1] = (IntPtr) blockSize;
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(mountingPoint + "\0") : Marshal.StringToHGlobalUni(mountingPoint + "\0"));
+		param[1] = (IntPtr) flags;
 		param[2] = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
-		Marshal.WriteInt64(param[2], diskSize);
+		Marshal.WriteInt64(param[2], authenticationId);
 
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 2 : 10002), 3, param, cbparam, null) : 0);
 
@@ -454,11 +454,11 @@ internal sealed class CbDisk : IDisposable {
 	}
 
 	/// <summary>Gets the value of the specified property.</summary>
-	public unsafe string GetNamedProperty(string propName) {
-		if (propName == "LastError") {
+	public unsafe string Config(string configurationString) {
+		if (configurationString == "LastError") {
 			return GetLastErrorText(Hnd);
 		}
-		if (propName == "LastErrorCode") {
+		if (configurationString == "LastErrorCode") {
 			return GetLastErrorCode(Hnd).ToString() ?? "";
 		}
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
@@ -466,7 +466,7 @@ internal sealed class CbDisk : IDisposable {
 			cbparam[i] = 0;
 		}
 
-		param[0] = Marshal.StringToHGlobalAnsi(propName + "\0");
+		param[0] = Marshal.StringToHGlobalAnsi(configurationString + "\0");
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, 3, 1, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -475,7 +475,7 @@ internal sealed class CbDisk : IDisposable {
 		return Marshal.PtrToStringAnsi(param[1]);
 	}
 
-	public unsafe void ThrowIfFailed() {
+	public unsafe void CreateStorage() {
 		IntPtr* param = stackalloc IntPtr[1]; int* cbparam = stackalloc int[1];
 		for (int i = 0; i <= 0; i++) {
 			cbparam[i] = 0;
@@ -485,25 +485,25 @@ internal sealed class CbDisk : IDisposable {
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe void SetBoolOption(bool value) {
+	public unsafe void DeleteStorage(bool forceUnmount) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IntPtr) (value ? 1 : 0);
+		param[0] = (IntPtr) (forceUnmount ? 1 : 0);
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 5 : 10005), 1, param, cbparam, null) : 0);
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe int GetNamedIntProperty(string name, int index) {
+	public unsafe int GetDriverStatus(string productGUID, int module) {
 		IntPtr* param = stackalloc IntPtr[3]; int* cbparam = stackalloc int[3];
 		for (int i = 0; i <= 2; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(name + "\0") : Marshal.StringToHGlobalUni(name + "\0"));
-		param[1] = (IntPtr) index;
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[1] = (IntPtr) module;
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 6 : 10006), 2, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -512,14 +512,14 @@ internal sealed class CbDisk : IDisposable {
 		return (int) (param[2].ToInt64() & 0xFFFFFFFF);
 	}
 
-	public unsafe long GetNamedLongProperty(string rootPathName, int index) {
+	public unsafe long GetModuleVersion(string productGUID, int module) {
 		IntPtr* param = stackalloc IntPtr[3]; int* cbparam = stackalloc int[3];
 		for (int i = 0; i <= 2; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(rootPathName + "\0") : Marshal.StringToHGlobalUni(rootPathName + "\0"));
-		param[1] = (IntPtr) index;
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[1] = (IntPtr) module;
 		long longResult = 0;
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 7 : 10007), 2, param, cbparam, &longResult) : 0);
 
@@ -529,30 +529,30 @@ internal sealed class CbDisk : IDisposable {
 		return longResult;
 	}
 
-	public unsafe void SetNamedProperty(string directory) {
+	public unsafe void Initialize(string productGUID) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(directory + "\0") : Marshal.StringToHGlobalUni(directory + "\0"));
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 8 : 10008), 1, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe int InvokeNamedMethod(string newFileName, string firstArgument, string secondArgument, int firstValue, int secondValue) {
+	public unsafe int Install(string cabFileName, string productGUID, string pathToInstall, int modulesToInstall, int flags) {
 		IntPtr* param = stackalloc IntPtr[6]; int* cbparam = stackalloc int[6];
 		for (int i = 0; i <= 5; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(newFileName + "\0") : Marshal.StringToHGlobalUni(newFileName + "\0"));
-		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(firstArgument + "\0") : Marshal.StringToHGlobalUni(firstArgument + "\0"));
-		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(secondArgument + "\0") : Marshal.StringToHGlobalUni(secondArgument + "\0"));
-		param[3] = (IntPtr) firstValue;
-		param[4] = (IntPtr) secondValue;
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(cabFileName + "\0") : Marshal.StringToHGlobalUni(cabFileName + "\0"));
+		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(pathToInstall + "\0") : Marshal.StringToHGlobalUni(pathToInstall + "\0"));
+		param[3] = (IntPtr) modulesToInstall;
+		param[4] = (IntPtr) flags;
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 9 : 10009), 5, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -563,13 +563,13 @@ internal sealed class CbDisk : IDisposable {
 		return (int) (param[5].ToInt64() & 0xFFFFFFFF);
 	}
 
-	public unsafe bool HasNamedProperty(string buffer) {
+	public unsafe bool IsIconRegistered(string iconId) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(buffer + "\0") : Marshal.StringToHGlobalUni(buffer + "\0"));
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(iconId + "\0") : Marshal.StringToHGlobalUni(iconId + "\0"));
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 10 : 10010), 1, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -577,27 +577,27 @@ internal sealed class CbDisk : IDisposable {
 		return param[1] != IntPtr.Zero;
 	}
 
-	public unsafe void SetIntOption(int value) {
+	public unsafe void MountMedia(int timeout) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IntPtr) value;
+		param[0] = (IntPtr) timeout;
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 11 : 10011), 1, param, cbparam, null) : 0);
 
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe bool TryInvokeNamedMethod(string existingFileName, string newFileName, string progressCallback) {
+	public unsafe bool RegisterIcon(string iconPath, string productGUID, string iconId) {
 		IntPtr* param = stackalloc IntPtr[4]; int* cbparam = stackalloc int[4];
 		for (int i = 0; i <= 3; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(existingFileName + "\0") : Marshal.StringToHGlobalUni(existingFileName + "\0"));
-		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(newFileName + "\0") : Marshal.StringToHGlobalUni(newFileName + "\0"));
-		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(progressCallback + "\0") : Marshal.StringToHGlobalUni(progressCallback + "\0"));
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(iconPath + "\0") : Marshal.StringToHGlobalUni(iconPath + "\0"));
+		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(iconId + "\0") : Marshal.StringToHGlobalUni(iconId + "\0"));
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 12 : 10012), 3, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -608,17 +608,17 @@ internal sealed class CbDisk : IDisposable {
 		return param[3] != IntPtr.Zero;
 	}
 
-	public unsafe void SetNamedEntry(int pSecurityAttributes, string lpPathName, int dwCreationDisposition, long llBuildSize) {
+	public unsafe void RemoveMountingPoint(int index, string mountingPoint, int flags, long authenticationId) {
 		IntPtr* param = stackalloc IntPtr[5]; int* cbparam = stackalloc int[5];
 		for (int i = 0; i <= 4; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IntPtr) pSecurityAttributes;
-		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(lpPathName + "\0") : Marshal.StringToHGlobalUni(lpPathName + "\0"));
-		param[2] = (IntPtr) dwCreationDisposition;
+		param[0] = (IntPtr) index;
+		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(mountingPoint + "\0") : Marshal.StringToHGlobalUni(mountingPoint + "\0"));
+		param[2] = (IntPtr) flags;
 		param[3] = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(long)));
-		Marshal.WriteInt64(param[3], llBuildSize);
+		Marshal.WriteInt64(param[3], authenticationId);
 
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 13 : 10013), 4, param, cbparam, null) : 0);
 
@@ -628,7 +628,7 @@ internal sealed class CbDisk : IDisposable {
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe void ResetOptions() {
+	public unsafe void ResetIcon() {
 		IntPtr* param = stackalloc IntPtr[1]; int* cbparam = stackalloc int[1];
 		for (int i = 0; i <= 0; i++) {
 			cbparam[i] = 0;
@@ -639,29 +639,29 @@ internal sealed class CbDisk : IDisposable {
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe void SetNamedString(string fileName) {
+	public unsafe void SetIcon(string iconId) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(fileName + "\0") : Marshal.StringToHGlobalUni(fileName + "\0"));
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(iconId + "\0") : Marshal.StringToHGlobalUni(iconId + "\0"));
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 15 : 10015), 1, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe bool SetNamedFlags(string actualName, int index, bool wantSize, bool wantDate) {
+	public unsafe bool ShutdownSystem(string shutdownPrompt, int timeout, bool forceCloseApps, bool reboot) {
 		IntPtr* param = stackalloc IntPtr[5]; int* cbparam = stackalloc int[5];
 		for (int i = 0; i <= 4; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(actualName + "\0") : Marshal.StringToHGlobalUni(actualName + "\0"));
-		param[1] = (IntPtr) index;
-		param[2] = (IntPtr) (wantSize ? 1 : 0);
-		param[3] = (IntPtr) (wantDate ? 1 : 0);
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(shutdownPrompt + "\0") : Marshal.StringToHGlobalUni(shutdownPrompt + "\0"));
+		param[1] = (IntPtr) timeout;
+		param[2] = (IntPtr) (forceCloseApps ? 1 : 0);
+		param[3] = (IntPtr) (reboot ? 1 : 0);
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 16 : 10016), 4, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -670,16 +670,16 @@ internal sealed class CbDisk : IDisposable {
 		return param[4] != IntPtr.Zero;
 	}
 
-	public unsafe int InvokeNamedMethodWithResult(string rActualName, string rattributes, string rDateLastModified, int rSize) {
+	public unsafe int Uninstall(string cabFileName, string productGUID, string installedPath, int flags) {
 		IntPtr* param = stackalloc IntPtr[5]; int* cbparam = stackalloc int[5];
 		for (int i = 0; i <= 4; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(rActualName + "\0") : Marshal.StringToHGlobalUni(rActualName + "\0"));
-		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(rattributes + "\0") : Marshal.StringToHGlobalUni(rattributes + "\0"));
-		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(rDateLastModified + "\0") : Marshal.StringToHGlobalUni(rDateLastModified + "\0"));
-		param[3] = (IntPtr) rSize;
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(cabFileName + "\0") : Marshal.StringToHGlobalUni(cabFileName + "\0"));
+		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[2] = (IsUnix() ? Marshal.StringToHGlobalAnsi(installedPath + "\0") : Marshal.StringToHGlobalUni(installedPath + "\0"));
+		param[3] = (IntPtr) flags;
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 17 : 10017), 4, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);
@@ -690,26 +690,26 @@ internal sealed class CbDisk : IDisposable {
 		return (int) (param[4].ToInt64() & 0xFFFFFFFF);
 	}
 
-	public unsafe void SetBoolFlag(bool wholeFile) {
+	public unsafe void UnmountMedia(bool forceUnmount) {
 		IntPtr* param = stackalloc IntPtr[2]; int* cbparam = stackalloc int[2];
 		for (int i = 0; i <= 1; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IntPtr) (wholeFile ? 1 : 0);
+		param[0] = (IntPtr) (forceUnmount ? 1 : 0);
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 18 : 10018), 1, param, cbparam, null) : 0);
 
 		if (retVal != 0) throw new CbDiskException(retVal, GetLastErrorText(Hnd));
 	}
 
-	public unsafe bool TryGetNamedValue(string existingFileName, string newFileName) {
+	public unsafe bool UnregisterIcon(string productGUID, string iconId) {
 		IntPtr* param = stackalloc IntPtr[3]; int* cbparam = stackalloc int[3];
 		for (int i = 0; i <= 2; i++) {
 			cbparam[i] = 0;
 		}
 
-		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(existingFileName + "\0") : Marshal.StringToHGlobalUni(existingFileName + "\0"));
-		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(newFileName + "\0") : Marshal.StringToHGlobalUni(newFileName + "\0"));
+		param[0] = (IsUnix() ? Marshal.StringToHGlobalAnsi(productGUID + "\0") : Marshal.StringToHGlobalUni(productGUID + "\0"));
+		param[1] = (IsUnix() ? Marshal.StringToHGlobalAnsi(iconId + "\0") : Marshal.StringToHGlobalUni(iconId + "\0"));
 		int retVal = (Hnd != IntPtr.Zero ? CBFSDisk_CBDisk_Do(Hnd, (IsUnix() ? 19 : 10019), 2, param, cbparam, null) : 0);
 
 		if (param[0] != IntPtr.Zero) Marshal.FreeHGlobal(param[0]);

@@ -676,7 +676,7 @@ private static bool useUTF8() {
   /// </remarks>
   public void AddMountingPoint(string mountingPoint, int flags, long authenticationId) {
 	try {
-	 obj.CallWithStringAndLong(mountingPoint, flags, authenticationId);
+	 obj.AddMountingPoint(mountingPoint, flags, authenticationId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method sets and retrieves configuration settings.</summary>
@@ -712,7 +712,7 @@ private static bool useUTF8() {
   public string Config(string configurationString) {
     if (configurationString == "NodeID") return MachineId.GetNodeId();
 	try {
-	return obj.GetNamedProperty(configurationString);
+	return obj.Config(configurationString);
     } catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -723,7 +723,7 @@ private static bool useUTF8() {
   ///</remarks>
   public void CreateStorage() {
 	try {
-	 obj.ThrowIfFailed();
+	 obj.CreateStorage();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -735,7 +735,7 @@ private static bool useUTF8() {
   /// </remarks>
   public void DeleteStorage(bool forceUnmount) {
 	try {
-	 obj.SetBoolOption(forceUnmount);
+	 obj.DeleteStorage(forceUnmount);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method returns the current driver status for a specific product.</summary>
@@ -744,7 +744,7 @@ private static bool useUTF8() {
   /// <returns>The return value is a bitmask detailing the current status of the installation.</returns>
   public int GetDriverStatus(string productGUID, int module) {
 	try {
-	return obj.GetNamedIntProperty(productGUID, module);
+	return obj.GetDriverStatus(productGUID, module);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -762,7 +762,7 @@ private static bool useUTF8() {
   /// </remarks>
   public long GetModuleVersion(string productGUID, int module) {
 	try {
-	return obj.GetNamedLongProperty(productGUID, module);
+	return obj.GetModuleVersion(productGUID, module);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -771,7 +771,7 @@ private static bool useUTF8() {
   /// <param name="productGUID">Must be an empty string, or the CBDISK GUID.&nbsp;Uses the default CDisk GUID if an empty string is passed.</param>
   public void Initialize(string productGUID) {
 	try {
-	 obj.SetNamedProperty(productGUID);
+	 obj.Initialize(productGUID);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method installs CBFSDisk modules on the system.</summary>
@@ -785,7 +785,7 @@ private static bool useUTF8() {
   /// </remarks>
   public int Install(string cabFileName, string productGUID, string pathToInstall, int modulesToInstall, int flags) {
 	try {
-	return obj.InvokeNamedMethod(cabFileName, productGUID, pathToInstall, modulesToInstall, flags);
+	return obj.Install(cabFileName, productGUID, pathToInstall, modulesToInstall, flags);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This methods determines whether an icon has been registered for a product.</summary>
@@ -796,7 +796,7 @@ private static bool useUTF8() {
   /// </remarks>
   public bool IsIconRegistered(string iconId) {
 	try {
-	return obj.HasNamedProperty(iconId);
+	return obj.IsIconRegistered(iconId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -805,7 +805,7 @@ private static bool useUTF8() {
   /// <param name="timeout">Specifies the timeout (in milliseconds, or -1 for infinite) to wait until considering the mount failed.</param>
   public void MountMedia(int timeout) {
 	try {
-	 obj.SetIntOption(timeout);
+	 obj.MountMedia(timeout);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This methods registers a specific icon for use as an overlay icon.</summary>
@@ -815,7 +815,7 @@ private static bool useUTF8() {
   /// <returns>If the return value is true the icon was registered.&nbsp;If the return value is false registration was not attempted.</returns>
   public bool RegisterIcon(string iconPath, string productGUID, string iconId) {
 	try {
-	return obj.TryInvokeNamedMethod(iconPath, productGUID, iconId);
+	return obj.RegisterIcon(iconPath, productGUID, iconId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -827,7 +827,7 @@ private static bool useUTF8() {
   /// <param name="index">Supplies the index of the position of the mounting point within the list of mounting points.</param>
   public void RemoveMountingPoint(int index, string mountingPoint, int flags, long authenticationId) {
 	try {
-	 obj.SetNamedEntry(index, mountingPoint, flags, authenticationId);
+	 obj.RemoveMountingPoint(index, mountingPoint, flags, authenticationId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method reverts to using the default icon.</summary>
@@ -836,7 +836,7 @@ private static bool useUTF8() {
   ///</remarks>
   public void ResetIcon() {
 	try {
-	 obj.ResetOptions();
+	 obj.ResetIcon();
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method sets the overlay icon that the component uses to display published files and folders.</summary>
@@ -847,7 +847,7 @@ private static bool useUTF8() {
   /// </remarks>
   public void SetIcon(string iconId) {
 	try {
-	 obj.SetNamedString(iconId);
+	 obj.SetIcon(iconId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This is a product-specific procedure for rebooting the operating system.</summary>
@@ -863,7 +863,7 @@ private static bool useUTF8() {
   /// </remarks>
   public bool ShutdownSystem(string shutdownPrompt, int timeout, bool forceCloseApps, bool reboot) {
 	try {
-	return obj.SetNamedFlags(shutdownPrompt, timeout, forceCloseApps, reboot);
+	return obj.ShutdownSystem(shutdownPrompt, timeout, forceCloseApps, reboot);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This method uninstalls CBFSDisk modules.</summary>
@@ -876,7 +876,7 @@ private static bool useUTF8() {
   /// </remarks>
   public int Uninstall(string cabFileName, string productGUID, string installedPath, int flags) {
 	try {
-	return obj.InvokeNamedMethodWithResult(cabFileName, productGUID, installedPath, flags);
+	return obj.Uninstall(cabFileName, productGUID, installedPath, flags);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>
@@ -885,7 +885,7 @@ private static bool useUTF8() {
   /// <param name="forceUnmount">If you specify true, in case if the disk is currently in use, the disk will be unmounted anyway.</param>
   public void UnmountMedia(bool forceUnmount) {
 	try {
-	 obj.SetBoolFlag(forceUnmount);
+	 obj.UnmountMedia(forceUnmount);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
   /// <summary>This methods removes an already registered icon from the registry.</summary>
@@ -894,7 +894,7 @@ private static bool useUTF8() {
   /// <returns>If the return value is true the icon was unregistered.&nbsp;If the return value is false unregistration was not attempted.</returns>
   public bool UnregisterIcon(string productGUID, string iconId) {
 	try {
-	return obj.TryGetNamedValue(productGUID, iconId);
+	return obj.UnregisterIcon(productGUID, iconId);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }
 
 }
