@@ -22,7 +22,7 @@ internal sealed class CbDisk : IDisposable {
 
 	private Dictionary<int, Stream> _streams = new Dictionary<int, Stream>();
 
-	private StreamProvider _streamProvider = null;
+	private MountingPointHandleList _mountingPoints = null;
 
 	GCHandle _pinnedHandle;
 
@@ -116,7 +116,7 @@ internal sealed class CbDisk : IDisposable {
 		if (Hnd == IntPtr.Zero) throw new CbDiskException(-1, "Fatal error: cannot create internal object.");
 
 		CBFSDisk_CBDisk_Set(Hnd, 8007, 0, licenseKey, 0);
-		_streamProvider = new StreamProvider(this);
+		_mountingPoints = new MountingPointHandleList(this);
 	}
 
 	~CbDisk() {
@@ -431,8 +431,8 @@ internal sealed class CbDisk : IDisposable {
 		if (errorCode != 0) throw new CbDiskException(errorCode, GetLastErrorText(Hnd));
 	}
 
-	internal StreamProvider GetStreamProvider() {
-		return _streamProvider;
+	internal MountingPointHandleList GetMountingPoints() {
+		return _mountingPoints;
 	}
 
 	public unsafe void AddMountingPoint(string mountingPoint, int flags, long authenticationId) {

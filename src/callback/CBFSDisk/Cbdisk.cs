@@ -542,7 +542,7 @@ private static bool useUTF8() {
   [Category("CBDisk")]
   public MountingPointList MountingPoints { get {
 	try {
-	return new MountingPointList(obj.GetStreamProvider(), true);
+	return new MountingPointList(obj.GetMountingPoints(), true);
 	} catch (CbDiskException ex) { throw new CBFSDiskCbdiskException(ex);} }}
 
   /// <summary>

@@ -2,10 +2,10 @@ namespace CbfsDiskInterop {
 using System;
 using System.Collections;
 
-internal sealed class StreamProvider : IList {
+internal sealed class MountingPointHandleList : IList {
 	private CbDisk disk;
 
-	public StreamProvider(CbDisk disk) {
+	public MountingPointHandleList(CbDisk disk) {
 		this.disk = disk;
 	}
 
