@@ -3,20 +3,20 @@ using System;
 using callback.CBFSDisk;
 
 internal unsafe delegate int DiskIoCallback(
-	nint lpObject,
-	int lConnectionId,
-	int lPosition,
-	nint* lpBuffer,
-	int* lBufferLength
+	nint pObj,
+	int eventId,
+	int cparam,
+	nint* param,
+	int* cbparam
 );
 internal delegate object ObjectWrapper(object o);
 internal unsafe interface IDiskEvents {
-	void FireDiskRead(int lConnectionId, nint* lpBuffer, int* lBufferLength);
-	void FireDiskWrite(int lConnectionId, nint* lpBuffer, int* lBufferLength);
-	void FireEjected(int lOperationFlags, nint* lpMountingPointName, int* lContinue);
-	void FireError(int lErrorCode, nint* lpFileName, int* lClose);
-	void FireFlush(int lConnectionId, nint* lpMountingPointName, int* lDone);
-	void FireGetDiskSize(int lConnectionId, nint* lpDiskId, int* lDone);
+	void FireDiskRead(int cparam, nint* param, int* cbparam);
+	void FireDiskWrite(int cparam, nint* param, int* cbparam);
+	void FireEjected(int cparam, nint* param, int* cbparam);
+	void FireError(int cparam, nint* param, int* cbparam);
+	void FireFlush(int cparam, nint* param, int* cbparam);
+	void FireGetDiskSize(int cparam, nint* param, int* cbparam);
 }
 internal interface IDescriptiveProperties {
 	string[] GetDescriptiveProps();
